@@ -264,7 +264,9 @@ namespace ObvoVik.CRT
                 c.Naturaleza = TxtColNaturaleza.Text.Trim();
                 c.Nit = TxtColNit.Text.Trim();
                 c.Dane = TxtColDane.Text.Trim();
+                // The box shows Resolucion and Resolucion1 joined, so its text replaces both.
                 c.Resolucion = TxtColResolucion.Text.Trim();
+                c.Resolucion1 = null;
                 c.Rector = TxtColRector.Text.Trim();
                 c.CargoRector = TxtColCargoRector.Text.Trim();
                 c.Secretaria = TxtColSecretaria.Text.Trim();
