@@ -109,9 +109,8 @@ public sealed class ImportService
         c.Telefono = Get(row, "TELEFONO") ?? c.Telefono;
         c.PaginaWeb = Get(row, "PaginaWeb") ?? c.PaginaWeb;
         c.Email = Get(row, "EMAIL") ?? c.Email;
-        // "SECRETARIA" is also a fallback key for SecretariaEducacion. A file with only that
-        // column fills both fields with the same text.
-        c.Secretaria = Get(row, "SECRETARIA_academica", "SECRETARIA") ?? c.Secretaria;
+        // The school secretary's name; SECRETARIA is the education authority above.
+        c.Secretaria = Get(row, "SECRETARIA_academica") ?? c.Secretaria;
         c.DocSecretaria = Get(row, "DocSecretaria") ?? c.DocSecretaria;
         c.CargoSecretaria = Get(row, "CargoSecretaria") ?? c.CargoSecretaria;
         c.Encabezado = Get(row, "ENCABEZADO") ?? c.Encabezado;
