@@ -204,7 +204,7 @@ public sealed class TableDescriptor : Element
         if (header is null) return rows;
         // The header stays on the page of the first row.
         if (rows.Count == 0) return [header];
-        rows[0] = Stack(header, rows[0]) with { Header = header };
+        rows[0] = Stack(header, rows[0]);
         return rows;
     }
 
