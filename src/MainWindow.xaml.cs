@@ -59,10 +59,19 @@ namespace ObvoVik.CRT
 
         private void OpenDb(string path)
         {
-            // The previous database is disposed before being replaced. The repository and services
-            // are rebuilt so that none of them keeps using it.
+            // The new file is opened before the previous database is disposed, so a file that
+            // cannot be opened leaves the current one in use. The repository and services are
+            // rebuilt so that none of them keeps using the old one.
+            AppDatabase db;
+            try { db = new AppDatabase(path); }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"No se pudo abrir la base de datos {path}:\n{ex.Message}", "Base de datos",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             _db?.Dispose();
-            _db = new AppDatabase(path);
+            _db = db;
             _repo = new Repositorio(_db);
             _import = new ImportService(_repo);
             _pdf = new PdfCertificadoService(_db, _repo);
@@ -649,6 +658,8 @@ namespace ObvoVik.CRT
             try
             {
                 RequireDb();
+                // As in MarcarImprimir_Click, ticks in other rows are saved before the refresh.
+                PersistImprimirFromGrid();
                 var ids = SelectedEstudiantes().Select(x => x.Id).ToList();
                 _repo!.SetImprimir(ids, 0);
                 RefrescarEst_Click(s, e);
@@ -681,6 +692,8 @@ namespace ObvoVik.CRT
             try
             {
                 RequireDb();
+                // Ticks in the other rows are saved first, so the refresh does not discard them.
+                PersistImprimirFromGrid();
                 // The selection is copied before the loop, and the grid is refreshed only after
                 // all deletes.
                 foreach (var est in SelectedEstudiantes().ToList())
@@ -708,7 +721,7 @@ namespace ObvoVik.CRT
                 // Plantilla boxes before TryGuardarPlantilla reads and saves them, and an invalid
                 // margin stops generation.
                 CopiarMargenes(desdeEstudiantes: true);
-                if (!TryGuardarPlantilla(mostrarAviso: true))
+                if (!TryGuardarPlantilla(mostrarAviso: false))
                     return;
                 var anio = AnioEstSeleccionado();
                 var porAlumno = !string.IsNullOrWhiteSpace(TxtFiltroEst.Text);

@@ -79,6 +79,12 @@ public class JobTests
         var e = f.Repo.ListEstudiantes(2024).First(x => x.No == "7");
         Assert.Equal(("PÉREZ GÓMEZ", "ANA MARÍA", "T.I.", "1023456", "QUINTO"),
             (e.Apellidos, e.Nombres, e.TipoDocum, e.NumDocum, e.GradoNombre));
+
+        // A CSV saved in the Windows code page, with no BOM: its AÑO column and accents read right.
+        var ansi = Path.Combine(f.Folder, "ansi.csv");
+        File.WriteAllLines(ansi, ["AÑO,No,ESTUDIANTE", "2023,9,MUÑOZ RÍOS JOSÉ"], System.Text.Encoding.Latin1);
+        f.Import.Import(ansi, ImportKind.Estudiante, ImportMode.Upsert, 2024);
+        Assert.Equal("MUÑOZ RÍOS", Assert.Single(f.Repo.ListEstudiantes(2023)).Apellidos);
     }
 
     [Fact]

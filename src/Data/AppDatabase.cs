@@ -20,9 +20,10 @@ namespace ObvoVik.CRT.Data
         public AppDatabase(string dbPath)
         {
             DbPath = dbPath;
-            // GetDirectoryName returns null for a root path, and "." then puts the folders under
-            // the working directory.
-            RootFolder = Path.GetDirectoryName(dbPath) ?? ".";
+            // GetDirectoryName returns null for a root path and "" for a bare file name, and "."
+            // then puts the folders under the working directory.
+            var dir = Path.GetDirectoryName(dbPath);
+            RootFolder = string.IsNullOrEmpty(dir) ? "." : dir;
             MediaFolder = Path.Combine(RootFolder, "media");
             // Folders are created before opening because SQLite cannot create a database file
             // inside a missing directory.

@@ -304,6 +304,10 @@ public sealed class ImportService
         fs.Read(bytes, 0, 3);
         if (bytes[0] == 0xEF && bytes[1] == 0xBB && bytes[2] == 0xBF)
             return Encoding.UTF8;
+        // Without a BOM, a file that is not valid UTF-8 was saved in the Windows code page, as
+        // Excel saves CSV on a Spanish Windows.
+        try { new UTF8Encoding(false, true).GetString(File.ReadAllBytes(path)); }
+        catch (DecoderFallbackException) { return CodePagesEncodingProvider.Instance.GetEncoding(1252)!; }
         return Encoding.UTF8;
     }
 
@@ -378,9 +382,9 @@ public sealed class ImportService
     private static string GuessTipoDoc(string ident)
     {
         if (string.IsNullOrWhiteSpace(ident)) return "Documento";
-        var u = ident.ToUpperInvariant();
-        // These are substring checks in this order, so "TI" is matched before "CC" and "RC"
-        // wherever it appears.
+        // Dots are dropped first, so "T.I. 1.023.456" reads as "TI 1023456". These are substring
+        // checks in this order, so "TI" is matched before "CC" and "RC" wherever it appears.
+        var u = ident.ToUpperInvariant().Replace(".", "");
         if (u.Contains("TI")) return "T.I.";
         if (u.Contains("CC")) return "C.C.";
         if (u.Contains("RC")) return "R.C.";
