@@ -123,10 +123,10 @@ ON CONFLICT(id_colegio) DO UPDATE SET
             IncluirFechaExpedicion = r.IsDBNull(r.GetOrdinal("incluir_fecha_expedicion")) ? 0 : r.GetInt32(r.GetOrdinal("incluir_fecha_expedicion")),
             TextoFechaExpedicion = GetStr(r, "texto_fecha_expedicion") ?? "Se expide el",
             FechaExpedicion = GetStr(r, "fecha_expedicion"),
-            MargenSuperiorMm = GetDouble(r, "margen_sup", 14),
-            MargenInferiorMm = GetDouble(r, "margen_inf", 14),
-            MargenIzquierdoMm = GetDouble(r, "margen_izq", 14),
-            MargenDerechoMm = GetDouble(r, "margen_der", 14)
+            MargenSuperiorMm = GetDouble(r, "margen_sup", Parametro.MargenMmDefecto),
+            MargenInferiorMm = GetDouble(r, "margen_inf", Parametro.MargenMmDefecto),
+            MargenIzquierdoMm = GetDouble(r, "margen_izq", Parametro.MargenMmDefecto),
+            MargenDerechoMm = GetDouble(r, "margen_der", Parametro.MargenMmDefecto)
         };
     }
 

@@ -74,14 +74,14 @@ public class Parametro
     /// <summary>Márgenes del PDF en mm (0–60).</summary>
     public const double MargenMmDefecto = 14;
     /// <summary>
-    /// PdfCertificadoService.MargenMm clamps with its own literal 60, so change both together.
+    /// ParseMargenMm rejects margins above this, and PdfCertificadoService.MargenMm clamps to it.
     /// </summary>
     public const double MargenMmMaximo = 60;
 
-    public double MargenSuperiorMm { get; set; } = 14;
-    public double MargenInferiorMm { get; set; } = 14;
-    public double MargenIzquierdoMm { get; set; } = 14;
-    public double MargenDerechoMm { get; set; } = 14;
+    public double MargenSuperiorMm { get; set; } = MargenMmDefecto;
+    public double MargenInferiorMm { get; set; } = MargenMmDefecto;
+    public double MargenIzquierdoMm { get; set; } = MargenMmDefecto;
+    public double MargenDerechoMm { get; set; } = MargenMmDefecto;
 
     /// <summary>
     /// Accepts a comma or a dot as the decimal mark and rounds to one decimal, so "12,34" gives

@@ -174,13 +174,12 @@ public sealed class PdfCertificadoService
     }
 
     /// <summary>
-    /// Uses the same 0–60 range as Parametro.MargenMmMaximo, so keep both limits in step. NaN and
-    /// negatives become 0, and 75 becomes 60.
+    /// Clamps to 0–Parametro.MargenMmMaximo. NaN and negatives become 0, and 75 becomes 60.
     /// </summary>
     private static float MargenMm(double mm)
     {
         if (double.IsNaN(mm) || mm < 0) mm = 0;
-        if (mm > 60) mm = 60;
+        if (mm > Parametro.MargenMmMaximo) mm = Parametro.MargenMmMaximo;
         return (float)mm;
     }
 
