@@ -243,8 +243,7 @@ WHERE (nivel IS NULL OR TRIM(nivel) = '')
         {
             using var check = _conn.CreateCommand();
             check.CommandText = "SELECT COUNT(*) FROM colegio";
-            var n = Convert.ToInt32(check.ExecuteScalar());
-            if (n > 0) return;
+            if (Convert.ToInt32(check.ExecuteScalar()) > 0) return;
 
             // Both rows commit together, and disposing the transaction uncommitted rolls them
             // back. The colegio row goes first because parametro references it under foreign_keys.
